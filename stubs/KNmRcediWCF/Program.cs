@@ -2,10 +2,18 @@
 // It is no back end: each answer is computed from the call's input and the session's state,
 // with tables kept in memory. Mono's serializer ignores [ServiceKnownType], so an object[]
 // inside an object-typed value can't cross: object-typed values carry only strings, numbers,
-// dates and null. Run: mono KNmRcediWCF.exe [port] [name] (defaults 8090 and KNmRcediWCF).
+// dates and null. Mono's net.tcp has no transport security, so the service listens on a
+// loopback port of its own and a front on the public port answers the client's TLS upgrade
+// with the given certificate and relays the decrypted stream to it.
+// Run: mono KNmRcediWCF.exe port name certificate.pfx password.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
@@ -220,16 +228,91 @@ namespace KNmRcediWCF
     {
         public static void Main(string[] args)
         {
-            string puerto = args.Length > 0 ? args[0] : "8090";
-            string nombre = args.Length > 1 ? args[1] : "KNmRcediWCF";
-            string direccion = "net.tcp://localhost:" + puerto + "/" + nombre;
+            string direccion = "net.tcp://localhost:" + args[0] + "/" + args[1];
+            var certificado = new X509Certificate2(args[2], args[3]);
+            var interna = new TcpListener(IPAddress.Loopback, 0);
+            interna.Start();
+            int puertoInterno = ((IPEndPoint)interna.LocalEndpoint).Port;
+            interna.Stop();
 
             var host = new ServiceHost(typeof(BridgeService));
-            host.AddServiceEndpoint(typeof(IBridgeService), new NetTcpBinding(SecurityMode.None), direccion);
+            host.AddServiceEndpoint(typeof(IBridgeService), new NetTcpBinding(SecurityMode.None), direccion,
+                                    new Uri("net.tcp://localhost:" + puertoInterno + "/" + args[1]));
             host.Description.Behaviors.Add(new ManejadorErrores());
             host.Open();
+
+            var escucha = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
+            escucha.Start();
             Console.WriteLine("KNmRcediWCF escuchando en " + direccion);
-            Thread.Sleep(Timeout.Infinite);
+            while (true)
+            {
+                TcpClient cliente = escucha.AcceptTcpClient();
+                new Thread(() => Atender(cliente, certificado, puertoInterno)).Start();
+            }
+        }
+
+        //Pasa el preámbulo net.tcp al servicio, responde la solicitud de TLS y luego relaya en claro.
+        //Registros: 0x00 versión, 0x01 modo, 0x02 via, 0x03 codificación, 0x09 solicitud de TLS
+        //(0x0A la acepta), 0x0C fin del preámbulo
+        private static void Atender(TcpClient cliente, X509Certificate2 certificado, int puertoInterno)
+        {
+            var servicio = new TcpClient("localhost", puertoInterno);
+            try
+            {
+                Stream red = cliente.GetStream();
+                Stream interno = servicio.GetStream();
+                int registro;
+                while ((registro = red.ReadByte()) != 0x09)
+                {
+                    if (registro < 0 || registro == 0x0C)
+                        throw new EndOfStreamException(); //Sin TLS no se atiende
+                    interno.WriteByte((byte)registro);
+                    int largo = registro == 0x00 ? 2 : registro == 0x02 ? Largo(red, interno) : 1;
+                    for (int i = 0; i < largo; i++)
+                        interno.WriteByte((byte)red.ReadByte());
+                }
+                int tipo = Largo(red, Stream.Null);
+                for (int i = 0; i < tipo; i++)
+                    red.ReadByte();
+                red.WriteByte(0x0A);
+
+                var tls = new SslStream(red);
+                tls.AuthenticateAsServer(certificado);
+                new Thread(() => Copiar(interno, tls, cliente, servicio)).Start();
+                Copiar(tls, interno, cliente, servicio);
+            }
+            catch (Exception)
+            {
+                cliente.Close();
+                servicio.Close();
+            }
+        }
+
+        //Largo de un registro (entero de 7 bits por byte), copiado también al servicio
+        private static int Largo(Stream red, Stream interno)
+        {
+            int largo = 0;
+            for (int desplazamiento = 0; ; desplazamiento += 7)
+            {
+                int b = red.ReadByte();
+                interno.WriteByte((byte)b);
+                largo |= (b & 0x7F) << desplazamiento;
+                if ((b & 0x80) == 0)
+                    return largo;
+            }
+        }
+
+        private static void Copiar(Stream origen, Stream destino, TcpClient cliente, TcpClient servicio)
+        {
+            try
+            {
+                origen.CopyTo(destino);
+            }
+            catch (Exception)
+            {
+            }
+            cliente.Close();
+            servicio.Close();
         }
     }
 }

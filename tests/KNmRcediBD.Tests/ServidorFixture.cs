@@ -4,15 +4,21 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
 namespace KNmRcediBD.Tests
 {
-    //Arranca el servidor de aplicaciones de prueba (stubs/KNmRcediWCF) bajo Mono en un puerto libre
+    //Arranca el servidor de aplicaciones de prueba (stubs/KNmRcediWCF) bajo Mono en un puerto libre,
+    //con un certificado para localhost que el usuario confía mientras duran las pruebas
     public class ServidorFixture : IDisposable
     {
         private const string Servicio = "KNmRcediWCF";
+        private const string Clave = "clave";
         private readonly int puerto;
+        private readonly string pfx = Path.GetTempFileName();
+        private readonly X509Certificate2 certificado;
         private Process servidor;
 
         public ServidorFixture()
@@ -21,6 +27,21 @@ namespace KNmRcediBD.Tests
             escucha.Start();
             puerto = ((IPEndPoint)escucha.LocalEndpoint).Port;
             escucha.Stop();
+
+            var solicitud = new CertificateRequest("CN=localhost", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var nombres = new SubjectAlternativeNameBuilder();
+            nombres.AddDnsName("localhost");
+            solicitud.CertificateExtensions.Add(nombres.Build());
+            using (var propio = solicitud.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)))
+            {
+                File.WriteAllBytes(pfx, propio.Export(X509ContentType.Pfx, Clave));
+                certificado = X509CertificateLoader.LoadCertificate(propio.RawData);
+            }
+            using (var raices = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                raices.Open(OpenFlags.ReadWrite);
+                raices.Add(certificado);
+            }
             Iniciar();
         }
 
@@ -33,7 +54,7 @@ namespace KNmRcediBD.Tests
                 .GetFiles(Servicio + ".exe", SearchOption.AllDirectories)
                 .OrderByDescending(f => f.LastWriteTimeUtc).First().FullName;
 
-            servidor = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {puerto} {Servicio}")
+            servidor = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {puerto} {Servicio} \"{pfx}\" {Clave}")
             {
                 RedirectStandardOutput = true,
                 UseShellExecute = false
@@ -73,6 +94,12 @@ namespace KNmRcediBD.Tests
         public void Dispose()
         {
             Detener();
+            using (var raices = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                raices.Open(OpenFlags.ReadWrite);
+                raices.Remove(certificado);
+            }
+            File.Delete(pfx);
         }
     }
 

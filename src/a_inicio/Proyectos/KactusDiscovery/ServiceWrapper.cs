@@ -10,8 +10,10 @@ namespace KactusDiscovery
         public ServiceWrapper(string valueA, string valueB)
         {
             //valueA: servidor de aplicaciones (host o host:puerto), valueB: nombre del servicio
-            factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
-                                            new EndpointAddress("net.tcp://" + valueA + "/" + valueB));
+            //TLS: el servidor se autentica con su certificado y los datos viajan cifrados
+            var binding = new NetTcpBinding(SecurityMode.Transport);
+            binding.Security.Transport.ClientCredentialType = TcpClientCredentialType.None;
+            factory = new ChannelFactory<T>(binding, new EndpointAddress("net.tcp://" + valueA + "/" + valueB));
             Channel = factory.CreateChannel();
         }
 
