@@ -7,13 +7,13 @@ namespace KactusDiscovery
     {
         private readonly ChannelFactory<T> factory;
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string servidor, string servicio)
         {
-            //valueA: servidor de aplicaciones (host o host:puerto), valueB: nombre del servicio
+            //servidor: servidor de aplicaciones (host o host:puerto), servicio: nombre del servicio
             //TLS: el servidor se autentica con su certificado y los datos viajan cifrados
             var binding = new NetTcpBinding(SecurityMode.Transport);
             binding.Security.Transport.ClientCredentialType = TcpClientCredentialType.None;
-            factory = new ChannelFactory<T>(binding, new EndpointAddress("net.tcp://" + valueA + "/" + valueB));
+            factory = new ChannelFactory<T>(binding, new EndpointAddress("net.tcp://" + servidor + "/" + servicio));
             Channel = factory.CreateChannel();
         }
 
