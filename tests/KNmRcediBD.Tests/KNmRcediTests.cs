@@ -80,7 +80,7 @@ namespace KNmRcediBD.Tests
         }
 
         [Fact]
-        public void FaseIII_SalidasRutasRmtSqlYReporte()
+        public void LlamadosPropios_SalidasRutasRmtSqlYReporte()
         {
             using var com = servidor.Conectar();
             com.AsignaEmpresa(new object[] { "EMP2" });
